@@ -1,0 +1,19 @@
+namespace ChromeExtensionHost
+{
+    /// <summary>
+    /// Holds the identity fields read from one Win32_PnPEntity entry; values are fixed once
+    /// constructed.
+    /// </summary>
+    public class USBDeviceInfo
+    {
+        public USBDeviceInfo(string deviceID, string pnpDeviceID, string description)
+        {
+            this.DeviceID = deviceID;
+            this.PnpDeviceID = pnpDeviceID;
+            this.Description = description;
+        }
+        public string DeviceID { get; private set; }
+        public string PnpDeviceID { get; private set; }
+        public string Description { get; private set; }
+    }
+}

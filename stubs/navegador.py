@@ -8,7 +8,7 @@ import struct
 import subprocess
 import sys
 
-host = os.path.join(os.path.dirname(os.path.abspath(__file__)), "..", "002_ChromeExtensionHost",
+host = os.path.join(os.path.dirname(os.path.abspath(__file__)), "..", "ChromeExtensionHost",
                     "bin", "Debug", "net48", "ChromeExtensionHost.exe")
 mensagem = sys.argv[1].encode("utf-8")
 saida = subprocess.run(["mono", host], input=struct.pack("=I", len(mensagem)) + mensagem,

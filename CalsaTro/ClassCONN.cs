@@ -96,7 +96,7 @@ namespace CalsaTro
                 // and 4, pipe-separated, then "CSF:" and the exception text, e.g.
                 // "000000|00000|0000|CSF:...". Callers parsing the pipe fields get the zeros
                 // instead of an exception.
-                requestMensagem = "000000".PadLeft(6) + '|' + "00000".PadLeft(5) + '|' + "0000".PadLeft(4) + '|' + "CSF:" + ex.Message.ToString();
+                requestMensagem = "000000|00000|0000|CSF:" + ex.Message;
             }
             gravarLog(GetCurrentMethod(), "Resposta|" + p_numero_sessao.ToString() + '|' + requestMensagem);
 
@@ -117,7 +117,7 @@ namespace CalsaTro
             }
             catch (Exception ex)
             {
-                requestMensagem = "000000".PadLeft(6) + '|' + "00000".PadLeft(5) + '|' + "0000".PadLeft(4) + '|' + "CSF:" + ex.Message.ToString();
+                requestMensagem = "000000|00000|0000|CSF:" + ex.Message;
             }
 
             gravarLog(GetCurrentMethod(), "Resposta|" + p_numero_sessao.ToString() + '|' + requestMensagem);
@@ -135,14 +135,11 @@ namespace CalsaTro
 
             try
             {
-
-                // The pointer is converted right away, before any other call to the driver.
-                IntPtr intPtr = EnviarDadosVenda(p_numero_sessao, p_codigo, p_dadosvenda);
-                requestMensagem = Marshal.PtrToStringAnsi(intPtr);
+                requestMensagem = Marshal.PtrToStringAnsi(EnviarDadosVenda(p_numero_sessao, p_codigo, p_dadosvenda));
             }
             catch (Exception ex)
             {
-                requestMensagem = "000000".PadLeft(6) + '|' + "00000".PadLeft(5) + '|' + "0000".PadLeft(4) + '|' + "CSF:" + ex.Message.ToString();
+                requestMensagem = "000000|00000|0000|CSF:" + ex.Message;
             }
 
             gravarLog(GetCurrentMethod(), "Resposta|" + p_numero_sessao.ToString() + '|' + requestMensagem);
@@ -164,7 +161,7 @@ namespace CalsaTro
             }
             catch (Exception ex)
             {
-                requestMensagem = "000000".PadLeft(6) + '|' + "00000".PadLeft(5) + '|' + "0000".PadLeft(4) + '|' + "CSF:" + ex.Message.ToString();
+                requestMensagem = "000000|00000|0000|CSF:" + ex.Message;
             }
 
             gravarLog(GetCurrentMethod(), "Resposta|" + p_numero_sessao.ToString() + '|' + requestMensagem);
@@ -186,7 +183,7 @@ namespace CalsaTro
             }
             catch (Exception ex)
             {
-                requestMensagem = "000000".PadLeft(6) + '|' + "00000".PadLeft(5) + '|' + "0000".PadLeft(4) + '|' + "CSF:" + ex.Message.ToString();
+                requestMensagem = "000000|00000|0000|CSF:" + ex.Message;
             }
 
             gravarLog(GetCurrentMethod(), "Resposta|" + p_numero_sessao.ToString() + '|' + requestMensagem);
@@ -207,7 +204,7 @@ namespace CalsaTro
             }
             catch (Exception ex)
             {
-                requestMensagem = "000000".PadLeft(6) + '|' + "00000".PadLeft(5) + '|' + "0000".PadLeft(4) + '|' + "CSF:" + ex.Message.ToString();
+                requestMensagem = "000000|00000|0000|CSF:" + ex.Message;
             }
 
             gravarLog(GetCurrentMethod(), "Resposta|" + p_numero_sessao.ToString() + '|' + requestMensagem);
@@ -228,7 +225,7 @@ namespace CalsaTro
             System.Diagnostics.StackTrace st = new System.Diagnostics.StackTrace();
             System.Diagnostics.StackFrame sf = st.GetFrame(1);
 
-            return sf.GetMethod().Name.ToString();
+            return sf.GetMethod().Name;
         }
 
     } // ClassCONN

@@ -151,14 +151,12 @@ namespace ChromeExtensionHost
             answer.comando = command;
             answer.resposta = new JsonArray();
 
-            string[] strings = str.Split('|');
-            foreach (string s in strings)
+            foreach (string s in str.Split('|'))
             {
-                dynamic resp = answer.resposta;
-                resp.Add(s);
+                answer.resposta.Add(s);
             }
 
-            return (string)answer.ToString();
+            return answer.ToString();
         }
 
         #endregion
@@ -185,7 +183,7 @@ namespace ChromeExtensionHost
                     byte[] lengthBytes = new byte[4];
                     // The prefix read assumes all 4 bytes arrive in one call; a short read leaves
                     // a partial length.
-                    stdin.Read(lengthBytes, 0, 4);
+                    stdin.Read(lengthBytes, 0, lengthBytes.Length);
                     // Native-endian decode to match the sender's framing; a negative value makes
                     // the array allocation throw, which lands in the outer catch.
                     int length = BitConverter.ToInt32(lengthBytes, 0);
@@ -227,7 +225,7 @@ namespace ChromeExtensionHost
                         // Session number 0 probe: only whether the call throws matters, for
                         // example when the library fails to load or its entry point is missing.
                         // The reply text is discarded.
-                        getString(Program.ConsultarSAT(0));
+                        getString(ConsultarSAT(0));
                     }
                     catch (Exception)
                     {
